@@ -73,7 +73,7 @@ namespace MyMLApp
             public float PredictedLabel { get; set; }
 
             /// <summary>
-            /// One score per class, in the order given by the Score column's slot names.
+            /// One score per class, in the order of the Score column's TrainingLabelValues annotation.
             /// </summary>
             [ColumnName(@"Score")]
             public float[] Score { get; set; }
@@ -95,6 +95,16 @@ namespace MyMLApp
             () => CreatePredictEngine("MyModelBeldaren.mbconfig"));
 
         /// <summary>
+        /// Loads the model file that SaveModel wrote and creates a prediction engine for it.
+        /// </summary>
+        private static PredictionEngine<ModelInput, ModelOutput> CreatePredictEngine(string modelPath)
+        {
+            var mlContext = new MLContext();
+            ITransformer mlModel = mlContext.Model.Load(modelPath, out var _);
+            return mlContext.Model.CreatePredictionEngine<ModelInput, ModelOutput>(mlModel);
+        }
+
+        /// <summary>
         /// Runs the shared engine, then pairs each class score with its label name, highest score
         /// first.
         /// </summary>
@@ -105,17 +115,17 @@ namespace MyMLApp
         public static IOrderedEnumerable<KeyValuePair<string, float>> GetSortedScoresWithLabels(ModelOutput result)
         {
             var unsortedScoresWithCorrespondingLabel = new Dictionary<string, float>();
-            var slotNames = new VBuffer<ReadOnlyMemory<char>>();
-            // The slot names of Score are the class label values, in the same order as
-            // result.Score.
-            PredictEngine.Value.OutputSchema[@"Score"].GetSlotNames(ref slotNames);
+            var labelValues = new VBuffer<float>();
+            // The Score column's TrainingLabelValues annotation holds the class label values, in
+            // the same order as result.Score.
+            PredictEngine.Value.OutputSchema[@"Score"].Annotations.GetValue("TrainingLabelValues", ref labelValues);
 
-            for (int slotIndex = 0; slotIndex < slotNames.Length; ++slotIndex)
+            for (int slotIndex = 0; slotIndex < labelValues.Length; ++slotIndex)
             {
-                var slotName = slotNames.GetItemOrDefault(slotIndex);
-                // Example: slots "0" and "1" with scores 0.2 and 0.8 give ("0",0.2) and ("1",0.8).
-                // A repeated slot name would make Add throw.
-                unsortedScoresWithCorrespondingLabel.Add(slotName.ToString(), result.Score[slotIndex]);
+                var labelValue = labelValues.GetItemOrDefault(slotIndex);
+                // Example: labels 0 and 1 with scores 0.2 and 0.8 give ("0",0.2) and ("1",0.8).
+                // A repeated label would make Add throw.
+                unsortedScoresWithCorrespondingLabel.Add(labelValue.ToString(), result.Score[slotIndex]);
             }
 
             // The query is deferred, so sorting happens when the caller enumerates it, giving
@@ -146,7 +156,7 @@ namespace MyMLApp
 
             // Shuffles the data, then permutes each feature column in turn and measures the change
             // in multiclass metrics, using one example. The result's keys are feature names.
-            var permutationMetrics = mlContext.MulticlassClassification.PermutationFeatureImportance(model, mlContext.Data.Shuffle(trainData), labelColumnName: labelColumnName, numberOfExamplesToUse: 1);
+            var permutationMetrics = mlContext.MulticlassClassification.PermutationFeatureImportance(model, mlContext.Data.ShuffleRows(model.Transform(trainData)), labelColumnName: labelColumnName, numberOfExamplesToUse: 1);
 
             // ============================================================================
             // 2. Order features by their importance (descending)
@@ -249,12 +259,12 @@ namespace MyMLApp
             // Set the training algorithm
             var trainer = mlContext.MulticlassClassification.Trainers.SdcaMaximumEntropy(new Microsoft.ML.Trainers.SdcaMaximumEntropyMulticlassTrainer.Options() { LabelColumnName = @"col1", FeatureColumnName = @"Features" });
             // Both branches append the same trainer and key-to-value mapping. The single-processor
-            // branch only wraps the trainer with an empty WithOnFit callback.
+            // branch only wraps the trainer with an empty WithOnFitDelegate callback.
             IEstimator<ITransformer> trainingPipeline = null;
             if(Environment.ProcessorCount>1)
                 trainingPipeline = dataProcessPipeline.Append(trainer).Append(mlContext.Transforms.Conversion.MapKeyToValue(@"PredictedLabel", @"PredictedLabel"));
             else
-                trainingPipeline = dataProcessPipeline.Append(trainer.WithOnFit((m) => { })).Append(mlContext.Transforms.Conversion.MapKeyToValue(@"PredictedLabel", @"PredictedLabel"));
+                trainingPipeline = dataProcessPipeline.Append(trainer.WithOnFitDelegate((m) => { })).Append(mlContext.Transforms.Conversion.MapKeyToValue(@"PredictedLabel", @"PredictedLabel"));
             
 
             // The returned estimator is unfitted, and RetrainModel fits it.
