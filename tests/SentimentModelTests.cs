@@ -32,13 +32,20 @@ namespace MyMLApp.Tests
         {
             string data = WriteData(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             SentimentModel.Train(outputModelPath: "MyModelBeldaren.mbconfig", inputDataFilePath: data);
+            Directory.Delete(Path.GetDirectoryName(data), true);
         }
     }
 
-    public class SentimentModelTests : IClassFixture<TrainedModelFixture>
+    public class SentimentModelTests : IClassFixture<TrainedModelFixture>, IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly SentimentModel.ModelInput input = new SentimentModel.ModelInput { Col0 = "The food was not good.", Col1 = 3 };
+
+        public void Dispose()
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
 
         [Fact]
         public void Program_TrainsSavesModelAndPrintsBothLabelsHighestFirst()
