@@ -26,7 +26,7 @@ SentimentModel.Train(
 Console.WriteLine("\n===== PREDICCIÓN (INPUT) =====");
 Console.WriteLine(textoPrueba);
 
-// Col1 is filled because the pipeline puts col1 into Features as well as using it as the label.
+// Col1 is the label column; the pipeline does not use it as a feature, so its value here does not change the scores.
 var input = new SentimentModel.ModelInput()
 {
     Col0 = textoPrueba,

@@ -75,6 +75,9 @@ namespace MyMLApp.Tests
 
             Assert.Contains(output.PredictedLabel, new[] { 0f, 1f });
             Assert.Equal(2, output.Score.Length);
+            // The label given at prediction time is not a feature, so it does not change the scores.
+            var otherLabel = SentimentModel.Predict(new SentimentModel.ModelInput { Col0 = input.Col0, Col1 = 0 });
+            Assert.Equal(output.Score, otherLabel.Score);
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace MyMLApp
             public string Col0 { get; set; }
 
             /// <summary>
-            /// Numeric label read as a float. It is both the training label and part of Features.
+            /// Numeric label read as a float. It is the training label and is not part of Features.
             /// </summary>
             [ColumnName("col1")]
             [LoadColumn(1)]
@@ -232,7 +232,7 @@ namespace MyMLApp
         /// <returns><see cref="ITransformer"/></returns>
         public static ITransformer RetrainModel(MLContext mlContext, IDataView trainData)
         {
-            // The pipeline turns the col0 text into a vector in place, concatenates col1 and that
+            // The pipeline turns the col0 text into a vector in place, puts only that
             // vector into Features, min-max scales Features, then maps col1 to a key label for
             // SDCA maximum entropy.
             var pipeline = BuildPipeline(mlContext);
@@ -252,7 +252,7 @@ namespace MyMLApp
         {
             // Data process configuration with pipeline data transformations
             var dataProcessPipeline = mlContext.Transforms.Text.FeaturizeText(outputColumnName: @"col0", inputColumnName: @"col0")
-                                      .Append(mlContext.Transforms.Concatenate(@"Features", new[] { @"col1", @"col0" }))
+                                      .Append(mlContext.Transforms.Concatenate(@"Features", new[] { @"col0" }))
                                       .Append(mlContext.Transforms.NormalizeMinMax(@"Features", @"Features"))
                                       .Append(mlContext.Transforms.Conversion.MapValueToKey(@"col1", @"col1"));
 
