@@ -142,9 +142,7 @@ namespace MyMLApp
         {
             // Reading PredictEngine.Value creates the engine on the first call, and later calls
             // reuse it.
-            ModelOutput result = PredictEngine.Value.Predict(input);
-
-            return result;
+            return PredictEngine.Value.Predict(input);
         }
 
         public static List<System.Tuple<string, double>> CalculatePFI(MLContext mlContext, IDataView trainData, ITransformer model, string labelColumnName)
@@ -238,9 +236,7 @@ namespace MyMLApp
             var pipeline = BuildPipeline(mlContext);
             // Fit runs each step in order, learning the text vocabulary, the min-max ranges, the
             // label keys and the classifier weights.
-            var model = pipeline.Fit(trainData);
-
-            return model;
+            return pipeline.Fit(trainData);
         }
 
         /// <summary>
