@@ -147,19 +147,15 @@ namespace MyMLApp
 
         public static List<System.Tuple<string, double>> CalculatePFI(MLContext mlContext, IDataView trainData, ITransformer model, string labelColumnName)
         {
-            // ============================================================================
-            // 1. Calculate permutation feature contribution using the new PFI method
-            // ============================================================================
+            // Calculate permutation feature contribution.
             Debug.WriteLine("Calculating permutation feature contribution...");
 
             // Shuffles the data, then permutes each feature column in turn and measures the change
             // in multiclass metrics, using one example. The result's keys are feature names.
             var permutationMetrics = mlContext.MulticlassClassification.PermutationFeatureImportance(model, mlContext.Data.ShuffleRows(model.Transform(trainData)), labelColumnName: labelColumnName, numberOfExamplesToUse: 1);
 
-            // ============================================================================
-            // 2. Order features by their importance (descending)
-            //    Greater LogLoss means bigger contribution for the feature
-            // ============================================================================
+            // Order features by their importance (descending).
+            // Greater LogLoss means bigger contribution for the feature.
             var sortedLogLossVec = permutationMetrics
                 .Select(m => new { Name = m.Key, LogLoss = m.Value.LogLoss.Mean })
                 .OrderByDescending(x => x.LogLoss).ToList();
